@@ -1,0 +1,20 @@
+using Microsoft.Extensions.DependencyInjection;
+using LANBERO.CoreTenant.Application.Interfaces;
+using LANBERO.CoreTenant.Application.Services;
+
+namespace LANBERO.CoreTenant.Application;
+
+public static class ServiceRegistration
+{
+    /// <summary>
+    /// Registers the three services as scoped, so each request scope gets its own instance
+    /// alongside its unit of work.
+    /// </summary>
+    public static IServiceCollection AddCoreTenantApplication(this IServiceCollection services)
+    {
+        services.AddScoped<ITenantService, TenantService>();
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<IAccountService, AccountService>();
+        return services;
+    }
+}

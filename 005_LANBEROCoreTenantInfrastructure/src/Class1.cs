@@ -1,0 +1,9 @@
+namespace LANBERO.CoreTenant.Infrastructure
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    public class Class1
+    {
+    }
+}

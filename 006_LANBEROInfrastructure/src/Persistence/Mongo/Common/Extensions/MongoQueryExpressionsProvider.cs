@@ -1,0 +1,94 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using MongoDB.Driver;
+using LANBERO.Domain.Common.Models;
+using LANBERO.Shared.Converters;
+
+namespace LANBERO.Infrastructure.Persistence.Mongo.Common.Extensions;
+public static class MongoQueryExpressionsProvider
+{
+    public static FilterDefinition<T> GetExpression<T>(string filter)
+    {
+        if (!string.IsNullOrWhiteSpace(filter))
+        {
+            var commands = SplitFilterToGroups(filter);
+        }
+
+        return Builders<T>.Filter.Empty;
+    }
+
+    private static string[] SplitFilterToGroups(string filter)
+    {
+        if (string.IsNullOrWhiteSpace(filter))
+            return [];
+
+        return Regex.Split(filter, @"\[GRP\]", RegexOptions.IgnoreCase);
+    }
+    private static FilterCondition LoopCommands(string[] commands, FilterCondition parent = null, int index = 0)
+    {
+        if (commands.Length == index) return parent;
+
+        var searchCommand = commands[index++];
+
+        var filter = CreateItem(searchCommand, parent);
+
+        LoopCommands(commands, filter, index);
+
+        return parent ?? filter;
+    }
+    private static FilterCondition CreateItem(string filterCommand, FilterCondition parent = null)
+    {
+        var items = filterCommand.Split("|", StringSplitOptions.RemoveEmptyEntries);
+
+        var joinCond = SearchJoinCondition.And;
+
+        if (items.Length == 4)
+        {
+            joinCond = (SearchJoinCondition)int.Parse(items[0]);
+
+            items = items.Skip(1).ToArray();
+        }
+
+        if (items.Length != 3) return parent;
+
+        var item = BuildFilterCondition(items);
+
+        if (item == null) return parent;
+
+        if (joinCond != SearchJoinCondition.None && parent != null)
+        {
+            var searchLink = new FilterLinker
+            {
+                JoinCondition = joinCond,
+                SearchCondition = item,
+            };
+
+            parent.SearchLink = searchLink;
+        }
+        else if (parent == null)
+        {
+            item.JoinCondition = joinCond;
+        }
+
+        return item;
+    }
+    private static FilterCondition BuildFilterCondition(string[] filterItems)
+    {
+        if (filterItems.Length != 3) return null;
+
+        var passedPropertyName = filterItems[0];
+        var passedOperation = filterItems[1];
+
+        var passedValue = filterItems[2];
+
+        var condition = new FilterCondition
+        {
+            PropertyPath = passedPropertyName,
+            RelationalOperator = (RelationalOperator)Enum.Parse(typeof(RelationalOperator), passedOperation, true),
+            PropertyValue = StringConverter.Default.TryConvert(passedValue)
+        };
+
+        return condition;
+    }
+
+}

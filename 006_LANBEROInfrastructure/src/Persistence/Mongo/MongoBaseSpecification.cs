@@ -1,0 +1,207 @@
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+using LANBERO.Domain.Entities.MongoDb;
+using LANBERO.Domain.Interfaces.MongoDb;
+namespace LANBERO.Infrastructure.Persistence.Mongo
+{
+    /// <summary>
+    /// Holds the stages used to build an aggregation pipeline. Pre-match stages go before the
+    /// match, and extra stages go after everything else.
+    /// </summary>
+    public class MongoBaseSpecification<T>
+        : IMongoSpecification<T>
+    {
+        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _stages;
+        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _preMatchStages;
+
+        public FilterDefinition<T> FilterDefinition { get; protected set; }
+        public BsonDocumentPipelineStageDefinition<T, T> MatchStage { get; protected set; }
+        public BsonDocument LimitStage { get; protected init; }
+        public BsonDocument SkipStage { get; protected init; }
+        public BsonDocument ProjectStage { get; protected set; }
+
+
+        public PipelineDefinition<T, T> Default { get; protected set; }
+
+        public string Filter { get; protected set; }
+
+        public int Take { get; protected set; }
+        public int Skip { get; protected set; }
+        public bool IsPagingEnabled { get; protected set; }
+
+        public int Total { get; set; }
+
+        public PipelineDefinition<T, T> GetPipeline()
+        {
+            // This reassigns Default, so a second call appends the match, limit and skip stages
+            // again onto the pipeline already built. Limit runs before skip here, so with limit 50
+            // and skip 50 this stage sequence returns no documents.
+            Default = Default
+                .AppendStage(MatchStage)
+                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage))
+                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage));
+
+            foreach (var stage in _stages)
+            {
+                Default = Default.AppendStage(stage);
+            }
+
+            return Default;
+        }
+
+
+        /// <summary>
+        /// Returns one page plus the total in a single $facet. "data" runs match, skip, limit,
+        /// lookups and then projection, and "totalCount" counts every match without paging.
+        /// </summary>
+        public PipelineDefinition<T, FacetResult<T>> GetPipelineForPagination(BsonDocument project = null, params BsonDocument[] lookUps)
+        {
+            // The projection is stored before the checks below run, so it stays set even when this
+            // method throws.
+            ProjectStage = project;
+            if (!IsPagingEnabled)
+            {
+                throw new Exception("Pagination is not enabled");
+            }
+            // SkipStage and LimitStage are init-only, so only a constructor can set them. The
+            // text-only constructor leaves both null.
+            if (LimitStage == null || SkipStage == null)
+            {
+                throw new Exception("Limit and Skip stages are required for pagination");
+            }
+            foreach (var stage in _preMatchStages)
+            {
+                Default = Default.AppendStage(stage);
+            }
+
+            // The match also runs inside each facet branch. Stages appended before the facet
+            // therefore only narrow its input.
+            Default = Default.AppendStage(MatchStage);
+            var dataStages = new List<BsonDocument>
+            {
+                new("$match", RenderFilterDefinition(FilterDefinition)),
+                SkipStage,
+                LimitStage
+            };
+            // Lookups run after skip and limit, so they only join the documents on the returned
+            // page.
+            dataStages.AddRange(lookUps);
+
+            if (ProjectStage is not null)
+            {
+                dataStages.Add(ProjectStage);
+            }
+
+            Default = Default.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
+            {
+                {"data", new BsonArray(dataStages) },
+                {"totalCount",new BsonArray{
+                    new BsonDocument("$match", RenderFilterDefinition(FilterDefinition)),
+                    new BsonDocument("$count", "count")
+
+                }
+                }
+
+            })));
+            // These stages run on the single facet output document, not on the individual matches.
+            foreach (var stage in _stages)
+            {
+                Default = Default.AppendStage(stage);
+            }
+            // The result documents are read as FacetResult<T>. The data elements are only T-shaped
+            // if no projection or lookup changes them.
+            return Default.As<T, T, FacetResult<T>>();
+        }
+
+
+        /// <summary>
+        /// This matches the overload above, except the facet data is read as K. Use it when the
+        /// projection or lookups produce a different shape.
+        /// </summary>
+        public PipelineDefinition<T, FacetResult<K>> GetPipelineForPagination<K>(BsonDocument project = null, params BsonDocument[] lookUps)
+        {
+            ProjectStage = project;
+            if (!IsPagingEnabled)
+            {
+                throw new Exception("Pagination is not enabled");
+            }
+            if (LimitStage == null || SkipStage == null)
+            {
+                throw new Exception("Limit and Skip stages are required for pagination");
+            }
+            foreach (var stage in _preMatchStages)
+            {
+                Default = Default.AppendStage(stage);
+            }
+
+            Default = Default.AppendStage(MatchStage);
+            var dataStages = new List<BsonDocument>
+            {
+                new("$match", RenderFilterDefinition(FilterDefinition)),
+                SkipStage,
+                LimitStage
+            };
+            dataStages.AddRange(lookUps);
+
+            if (ProjectStage is not null)
+            {
+                dataStages.Add(ProjectStage);
+            }
+
+            Default = Default.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
+            {
+                {"data", new BsonArray(dataStages) },
+                {"totalCount",new BsonArray{
+                    new BsonDocument("$match", RenderFilterDefinition(FilterDefinition)),
+                    new BsonDocument("$count", "count")
+
+                }
+                }
+
+            })));
+            foreach (var stage in _stages)
+            {
+                Default = Default.AppendStage(stage);
+            }
+            return Default.As<T, T, FacetResult<K>>();
+        }
+
+        /// <summary>
+        /// mergeExisting is ignored, and every call adds a new stage to the end.
+        /// </summary>
+        public void AppendPipeline(BsonDocument stage, bool mergeExisting = false)
+        {
+            _stages.Add(new BsonDocumentPipelineStageDefinition<T, T>(stage));
+        }
+
+        public void AppendPreMatchPipeline(BsonDocument stage, bool mergeExisting = false)
+        {
+            _preMatchStages.Add(new BsonDocumentPipelineStageDefinition<T, T>(stage));
+        }
+
+        /// <summary>
+        /// Renders the filter with the global serializer registry and T's registered serializer.
+        /// The three boolean flags are all left false.
+        /// </summary>
+        protected BsonDocument RenderFilterDefinition(FilterDefinition<T> filterDefinition)
+        {
+
+            var buildingparams = BsonSerializer.SerializerRegistry;
+            var serializerReg = buildingparams.GetSerializer<T>();
+            var renderParams = new RenderArgs<T>(
+                 serializerReg,
+                 buildingparams,
+                 new PathRenderArgs(),
+                 false,
+                 false,
+                 false
+             );
+             
+             var filterReturned = filterDefinition.Render(renderParams);
+            return filterReturned;
+        }
+
+    }
+
+}

@@ -31,6 +31,6 @@ public class DesignContextFactory : IDesignTimeDbContextFactory<DbContextBase>
         // Entity configurations are picked up from this assembly.
         cfg.AddAssemblies(Assembly.GetExecutingAssembly());
 
-        return new DbContextBase(optionsBuilder.Options, cfg);
+        return new DbContextBase(optionsBuilder.Options, cfg, null);
     }
 }

@@ -26,9 +26,9 @@ namespace LANBERO.CoreTenant.Infrastructure.Repositories
             // Only tokens that are unused and not yet expired, compared in UTC, can match. Used or
             // expired tokens are treated like unknown tokens.
             var specification = new GenericSpecification<PasswordResetToken>(t => t.Token == token && !t.IsUsed && t.ExpiresAt > DateTime.UtcNow);
-            // Loads the linked user so the caller can reset that user's password without another
-            // query.
-            specification.AddIncludes(nameof(User));
+            // Loads the linked user and its account so the caller can reset that user's password
+            // without another query.
+            specification.AddIncludes(nameof(User), $"{nameof(User)}.{nameof(User.UserAccount)}");
             var record = await _repository.FirstAsync(specification);
             return record;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using LANBERO.Application.Common.Extensions;
 using LANBERO.Application.Common.Sql;
 using LANBERO.Application.Interfaces.SQL;
 using LANBERO.CoreTenant.Application.Interfaces;

@@ -32,7 +32,9 @@ namespace LANBERO.CoreTenant.Infrastructure.Repositories
 
         public async Task<User?> GetByIdAsync(Guid id)
         {
-            return await _userRepository.FindById(id);
+            var specification = new GenericSpecification<User>(u => u.Id == id);
+            specification.AddIncludes(new[] { "Role", "UserAccount" });
+            return await _userRepository.FirstAsync(specification);
         }
 
         public async Task<User?> GetByEmailAsync(string email)

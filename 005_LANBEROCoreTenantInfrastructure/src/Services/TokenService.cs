@@ -6,6 +6,9 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
+using LANBERO.CoreTenant.Application.Interfaces;
+using LANBERO.CoreTenant.Application.Models;
+using LANBERO.CoreTenant.Domain.Entities;
 
 namespace LANBERO.CoreTenant.Infrastructure.Services
 {
@@ -13,7 +16,7 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
     /// Issues and validates HMAC-signed service tokens, and rejects tokens whose jti has been
     /// revoked in this instance.
     /// </summary>
-    public class TokenService
+    public class TokenService : IJwtTokenGenerator
     {
         private readonly IConfiguration _config;
         private readonly byte[] _secretKey;
@@ -56,6 +59,34 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
             };
 
             var token = tokenHandler.CreateToken(tokenDescriptor);
+            return tokenHandler.WriteToken(token);
+        }
+        /// <summary>
+        /// Generates a user's JWT token for one organisation, valid for 30 days, with the handlers'
+        /// claims and a jti, so ValidateToken and RevokeToken work on it too.
+        /// </summary>
+        public string GenerateToken(User user, string roleName, Guid organisationId, AuthExtensionData extensionData)
+        {
+            var claims = new List<Claim>
+            {
+                new Claim("type", "user"),
+                new Claim("user_id", user.Id.ToString()),
+                new Claim("email", user.Email),
+                new Claim("role", roleName),
+                new Claim("organisation_id", organisationId.ToString()),
+                new Claim("jti", Guid.NewGuid().ToString())
+            };
+            if (extensionData.UserType is not null)
+                claims.Add(new Claim("user_type", extensionData.UserType));
+            claims.AddRange(extensionData.AdditionalClaims.Select(c => new Claim(c.Key, c.Value)));
+
+            var tokenHandler = new JwtSecurityTokenHandler();
+            var token = tokenHandler.CreateToken(new SecurityTokenDescriptor
+            {
+                Subject = new ClaimsIdentity(claims),
+                Expires = DateTime.UtcNow.AddDays(30),
+                SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(_secretKey), SecurityAlgorithms.HmacSha256Signature),
+            });
             return tokenHandler.WriteToken(token);
         }
         public System.Security.Claims.ClaimsPrincipal ValidateToken(string token, out SecurityToken validatedToken)

@@ -2,6 +2,7 @@ using MongoDB.Driver;
 using Microsoft.Extensions.DependencyInjection;
 using LANBERO.Application.Interfaces.Mongo;
 using LANBERO.Domain.Interfaces;
+using LANBERO.Infrastructure.Persistence.SQL;
 
 namespace LANBERO.Infrastructure.Persistence.Mongo
 {

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
-using Shared;
 using LANBERO.Domain.Entities;
 using LANBERO.Domain.Interfaces;
 using LANBERO.Infrastructure.Persistence.SQL.Data.Interceptors;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Shared;
 using LANBERO.Application.Interfaces.SQL;
 using LANBERO.Domain.Entities;
 using LANBERO.Domain.Interfaces;

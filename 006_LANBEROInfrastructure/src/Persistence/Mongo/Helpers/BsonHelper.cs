@@ -40,7 +40,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo.Helpers
         /// <summary>
         /// Devuelve tupla (bsonName, convertedValue) para una propiedad.
         /// </summary>
-        public static (string bsonName, object? value) GetBsonNameAndValue(PropertyInfo property, object? value)
+        public static (string bsonName, object? value) GetBsonNameAndValue(this PropertyInfo property, object? value)
         {
             // A null property is rejected here because both helpers below read attributes from it.
             if (property == null) throw new ArgumentException("Property required");

@@ -1,0 +1,3 @@
+namespace LANBERO.CoreTenant.Application.Models;
+
+public record PasswordUnlockResponse(bool success, Guid? UserId, string? Message);

@@ -6,12 +6,16 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using RabbitMQ.Client;
+using LANBERO.Application.Interfaces.Mongo;
 using LANBERO.CoreTenant.Application;
 using LANBERO.CoreTenant.Application.Interfaces;
 using LANBERO.CoreTenant.Domain.Messaging;
 using LANBERO.CoreTenant.Infrastructure;
 using LANBERO.CoreTenant.Infrastructure.Services;
+using LANBERO.Infrastructure.Persistence.Mongo;
 using LANBERO.Infrastructure.Persistence.SQL;
 
 if (args.Length < 4)
@@ -39,7 +43,8 @@ var services = new ServiceCollection()
     .AddLogging(b => b.AddConsole().SetMinimumLevel(LogLevel.Warning))
     .AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Program).Assembly))
     .AddCoreTenantApplication()
-    .AddCoreTenantInfrastructure((_, options) => options.UseSqlite(configuration["Database:ConnectionString"]));
+    .AddCoreTenantInfrastructure((_, options) => options.UseSqlite(configuration["Database:ConnectionString"]))
+    .RegisterMongoServices(configuration["MongoDb:ConnectionString"]!, configuration["MongoDb:DatabaseName"]!);
 using var provider = services.BuildServiceProvider();
 
 // The events are read back from a queue of the example's own, as a consumer would.
@@ -108,10 +113,29 @@ try
     var serviceToken = tokens.GenerateServiceToken(tenant.Id.ToString(), "example");
     var principal = tokens.ValidateToken(serviceToken, out _);
     Console.WriteLine($"Service token valid for tenant {principal.FindFirst("tenant_id")?.Value}, service {principal.FindFirst("service_id")?.Value}");
+
+    // Mongo: a few notes, then page 2 (two a page) of those numbered 2 or more.
+    using (var scope = provider.CreateScope())
+    {
+        var notes = scope.ServiceProvider.GetRequiredService<IMongoRepository<Note>>();
+        await notes.Delete(Builders<Note>.Filter.Empty);
+        for (var i = 1; i <= 5; i++)
+            await notes.Insert(new Note { Title = $"Note {i}", Number = i });
+        var specification = new MongoGenericSpecification<Note>(Builders<Note>.Filter.Gte(n => n.Number, 2), take: 2, page: 2);
+        var page = await notes.GetPaginatedList(specification.GetPipelineForPagination(), 2, 2);
+        Console.WriteLine($"Mongo page {page.PageNumber} of {page.TotalPages} ({page.TotalCount} notes): {string.Join(", ", page.Items.Select(n => n.Title))}");
+    }
     return 0;
 }
 catch (Exception ex)
 {
     Console.WriteLine($"Failed: {ex.Message}");
     return 1;
+}
+
+public class Note
+{
+    public ObjectId Id { get; set; }
+    public string Title { get; set; } = "";
+    public int Number { get; set; }
 }

@@ -12,8 +12,8 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
     public class MongoBaseSpecification<T>
         : IMongoSpecification<T>
     {
-        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _stages;
-        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _preMatchStages;
+        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _stages = [];
+        private readonly List<BsonDocumentPipelineStageDefinition<T, T>> _preMatchStages = [];
 
         public FilterDefinition<T> FilterDefinition { get; protected set; }
         public BsonDocumentPipelineStageDefinition<T, T> MatchStage { get; protected set; }
@@ -22,7 +22,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
         public BsonDocument ProjectStage { get; protected set; }
 
 
-        public PipelineDefinition<T, T> Default { get; protected set; }
+        public PipelineDefinition<T, T> Default { get; protected set; } = new EmptyPipelineDefinition<T>();
 
         public string Filter { get; protected set; }
 
@@ -34,13 +34,12 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
 
         public PipelineDefinition<T, T> GetPipeline()
         {
-            // This reassigns Default, so a second call appends the match, limit and skip stages
-            // again onto the pipeline already built. Limit runs before skip here, so with limit 50
-            // and skip 50 this stage sequence returns no documents.
+            // This reassigns Default, so a second call appends the match, skip and limit stages
+            // again onto the pipeline already built.
             Default = Default
                 .AppendStage(MatchStage)
-                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage))
-                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage));
+                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage))
+                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage));
 
             foreach (var stage in _stages)
             {

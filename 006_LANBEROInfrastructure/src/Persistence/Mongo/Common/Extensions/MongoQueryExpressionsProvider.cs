@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using MongoDB.Bson;
 using MongoDB.Driver;
 using LANBERO.Domain.Common.Models;
 using LANBERO.Shared.Converters;
@@ -12,9 +13,50 @@ public static class MongoQueryExpressionsProvider
         if (!string.IsNullOrWhiteSpace(filter))
         {
             var commands = SplitFilterToGroups(filter);
+
+            var condition = LoopCommands(commands);
+
+            if (condition != null) return BuildFilterDefinition<T>(condition);
         }
 
         return Builders<T>.Filter.Empty;
+    }
+
+    /// <summary>
+    /// Joins the chain left to right: each link is and-ed or or-ed with everything before it.
+    /// </summary>
+    private static FilterDefinition<T> BuildFilterDefinition<T>(FilterCondition condition)
+    {
+        var filter = BuildCondition<T>(condition);
+
+        for (var link = condition.SearchLink; link != null; link = link.SearchCondition.SearchLink)
+        {
+            var next = BuildCondition<T>(link.SearchCondition);
+
+            filter = link.JoinCondition == SearchJoinCondition.Or ? filter | next : filter & next;
+        }
+
+        return filter;
+    }
+
+    /// <summary>
+    /// The operators of MongoQueryParser: text equality and contains ignore case; the others
+    /// compare the typed value.
+    /// </summary>
+    private static FilterDefinition<T> BuildCondition<T>(FilterCondition condition)
+    {
+        var path = condition.PropertyPath;
+        var value = condition.PropertyValue is Guid guid ? new BsonBinaryData(guid, GuidRepresentation.Standard) : BsonValue.Create(condition.PropertyValue);
+
+        BsonValue test = condition.RelationalOperator switch
+        {
+            RelationalOperator.EQ when value.IsString => new BsonRegularExpression($"^{Regex.Escape(value.AsString)}$", "i"),
+            RelationalOperator.EQ => value,
+            RelationalOperator.CNT => new BsonRegularExpression(value.ToString()!, "i"),
+            var op => new BsonDocument($"${op.ToString().ToLowerInvariant()}", value)
+        };
+
+        return new BsonDocument(path, test);
     }
 
     private static string[] SplitFilterToGroups(string filter)

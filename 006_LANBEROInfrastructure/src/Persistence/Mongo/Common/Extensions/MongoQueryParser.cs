@@ -167,7 +167,7 @@ public static class MongoQueryParser
                 {
                     if (DateTimeOffset.TryParse(rawValue, out var dto))
                     {
-                        var bsonValue = BsonValue.Create(dto);
+                        var bsonValue = BsonValue.Create(dto.UtcDateTime);
 
                         BsonDocument dateCondition = conditionOp switch
                         {

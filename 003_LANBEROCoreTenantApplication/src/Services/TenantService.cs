@@ -92,10 +92,9 @@ public class TenantService : ITenantService
 
     public async Task<List<TenantDto>> GetAllTenantsAsync()
     {
-        var tenants = new List<TenantDto>();
-        foreach (var tenant in await _tenantRepository.GetAllAsync())
-            tenants.Add(await ToDtoAsync(tenant));
-        return tenants;
+        // GetAllAsync loads each tenant's memberships with it.
+        var tenants = await _tenantRepository.GetAllAsync();
+        return [.. tenants.Select(t => ToDto(t, t.UserOrganisations))];
     }
 
     public async Task DeactivateTenantAsync(Guid id)
@@ -115,10 +114,11 @@ public class TenantService : ITenantService
         await _unitOfWork.SaveChangesAsync(default);
     }
 
-    private async Task<TenantDto> ToDtoAsync(Tenant tenant)
-    {
-        var organisations = await _userRepository.GetUserOrganisationsAsync(tenant.Id);
+    private async Task<TenantDto> ToDtoAsync(Tenant tenant) =>
+        ToDto(tenant, await _userRepository.GetUserOrganisationsAsync(tenant.Id));
 
+    private static TenantDto ToDto(Tenant tenant, IEnumerable<UserOrganisation> organisations)
+    {
         return new TenantDto
         {
             Id = tenant.Id,

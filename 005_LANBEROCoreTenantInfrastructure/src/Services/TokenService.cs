@@ -38,9 +38,6 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
         /// </summary>
         public string GenerateServiceToken(string tenantId, string serviceId)
         {
-            var tokenHandler = new JwtSecurityTokenHandler();
-            var key = new SymmetricSecurityKey(_secretKey);
-
             // The jti claim is the key that RevokeToken and ValidateToken use to match a revoked
             // token.
             var claims = new List<Claim>
@@ -51,15 +48,7 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
                 new Claim("jti", Guid.NewGuid().ToString()) // Unique token ID for revocation
             };
 
-            var tokenDescriptor = new SecurityTokenDescriptor
-            {
-                Subject = new ClaimsIdentity(claims),
-                Expires = DateTime.UtcNow.AddHours(5),
-                SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256Signature),
-            };
-
-            var token = tokenHandler.CreateToken(tokenDescriptor);
-            return tokenHandler.WriteToken(token);
+            return WriteToken(claims, DateTime.UtcNow.AddHours(5));
         }
         /// <summary>
         /// Generates a user's JWT token for one organisation, valid for 30 days, with the handlers'
@@ -80,13 +69,25 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
                 claims.Add(new Claim("user_type", extensionData.UserType));
             claims.AddRange(extensionData.AdditionalClaims.Select(c => new Claim(c.Key, c.Value)));
 
+            return WriteToken(claims, DateTime.UtcNow.AddDays(30));
+        }
+
+        /// <summary>
+        /// Signs the claims with the shared key (HMAC-SHA256).
+        /// </summary>
+        private string WriteToken(List<Claim> claims, DateTime expires)
+        {
             var tokenHandler = new JwtSecurityTokenHandler();
-            var token = tokenHandler.CreateToken(new SecurityTokenDescriptor
+            var key = new SymmetricSecurityKey(_secretKey);
+
+            var tokenDescriptor = new SecurityTokenDescriptor
             {
                 Subject = new ClaimsIdentity(claims),
-                Expires = DateTime.UtcNow.AddDays(30),
-                SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(_secretKey), SecurityAlgorithms.HmacSha256Signature),
-            });
+                Expires = expires,
+                SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256Signature),
+            };
+
+            var token = tokenHandler.CreateToken(tokenDescriptor);
             return tokenHandler.WriteToken(token);
         }
         public System.Security.Claims.ClaimsPrincipal ValidateToken(string token, out SecurityToken validatedToken)

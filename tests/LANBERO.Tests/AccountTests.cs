@@ -127,8 +127,8 @@ public class AccountTests
 
         var profile = await Account(host, a => a.GetProfileAsync(tenant.Id));
         Assert.Equal(("a@example.com", "Name", "Admin", "staff"), (profile.Email, profile.Name, profile.RoleName, profile.UserType));
-        var data = await Account(host, a => a.GetUserDataAsync(tenant.Id, "staff"));
-        Assert.Equal(("Admin", true, null), (data.RoleName, data.IsActive, data.DeactivatedAt));
+        var data = await Account(host, a => a.GetUserDataAsync(tenant.Id, "user"));
+        Assert.Equal(("Admin", "staff", true, null), (data.RoleName, data.UserType, data.IsActive, data.DeactivatedAt));
         Assert.Equal("Org a", Assert.Single(data.Organisations).Name);
         Assert.Equal("User not found", (await Assert.ThrowsAsync<Exception>(() => Account(host, a => a.GetProfileAsync(Guid.NewGuid())))).Message);
     }

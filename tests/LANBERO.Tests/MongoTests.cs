@@ -25,6 +25,13 @@ public class Item
     [BsonRepresentation(BsonType.ObjectId)]
     public string CategoryId { get; set; } = ObjectId.Empty.ToString();
     public int? Shelf { get; set; }
+    public Place? Customer { get; set; }
+}
+
+public class Place
+{
+    [BsonElement("city")]
+    public string City { get; set; } = "";
 }
 
 public class ItemName
@@ -122,18 +129,21 @@ public class MongoTests
     }
 
     [Fact]
-    public async Task Parser_builds_and_or_groups_dates_object_ids_and_paging()
+    public async Task Parser_builds_and_or_groups_dates_object_ids_nested_fields_and_paging()
     {
         using var provider = await HostAsync();
         var items = provider.GetRequiredService<IMongoRepository<Item>>();
         var category = ObjectId.GenerateNewId();
-        await items.Insert(new Item { Name = "grape", Stock = 7, Added = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero), CategoryId = category.ToString() });
+        await items.Insert(new Item { Name = "grape", Stock = 7, Added = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero), CategoryId = category.ToString(), Customer = new() { City = "Lima" } });
+        await items.Insert(new Item { Name = "kiwi", Customer = new() { City = "Lima" } });
+        await items.Insert(new Item { Name = "lime", Customer = new() { City = "Quito" } });
 
         async Task<List<string>> Run(PipelineDefinition<Item, Item> pipeline) => NamesOf(await items.Find(pipeline));
         Assert.Equal(["apple", "Banana", "date"], await Run(MongoQueryParser.BuildPipeline<Item>("2|name|EQ|APPLE|name|CNT|an|Name|EQ|date", "")));
         Assert.Equal(["Banana"], await Run(MongoQueryParser.BuildPipeline<Item>("1|name|CNT|a|Added|GTE|2024-01-02|Added|LT|2024-01-04+2|name|CNT|n|name|EQ|x", "")));
         Assert.Equal(["grape"], await Run(MongoQueryParser.BuildPipeline<Item>($"CategoryId|EQ|{category}", "")));
         Assert.Equal(["cherry", "date"], await Run(MongoQueryParser.BuildPipeline<Item>("unknown|EQ|x", "name|Stock|missing").SetPaging(2, 2)));
+        Assert.Equal(["grape", "kiwi"], await Run(new MongoGenericSpecification<Item>("Customer.City|EQ|lima").GetPipeline()));
 
         var projected = await items.Find(MongoQueryParser.BuildPipeline<Item>("name|EQ|apple", "name").As<Item, Item, BsonDocument>());
         Assert.Equal(["_id", "name"], Assert.Single(projected).Names);

@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using LANBERO.Application.Common.Extensions;
 using LANBERO.Application.Common.Sql;
@@ -218,7 +219,8 @@ public class PersistenceTests
     [Fact]
     public async Task Save_dispatches_domain_events_stamps_audit_times_and_applies_the_DbConfig()
     {
-        using var host = new TestHost();
+        var container = new CountingInterceptor();
+        using var host = new TestHost(services => services.AddSingleton<ISaveChangesInterceptor>(container));
         var name = Guid.NewGuid().ToString();
         var saves = TestHost.Interceptor.Saves;
         var organisation = Organisation.Create("Org", "org");
@@ -234,6 +236,7 @@ public class PersistenceTests
         Assert.NotEqual(default, organisation.CreatedOn);
         Assert.Null(organisation.LastModifiedOn);
         Assert.True(TestHost.Interceptor.Saves > saves);
+        Assert.Equal(1, container.Saves);
 
         await host.In(async sp =>
         {
@@ -242,6 +245,7 @@ public class PersistenceTests
             await uow.SaveChangesAsync();
             var stored = await uow.GetRepository<Organisation>().GetQuery(o => true).AsNoTracking().SingleAsync();
             Assert.NotNull(stored.LastModifiedOn);
+            Assert.Equal(2, container.Saves);
             Assert.Equal(organisation.CreatedOn, stored.CreatedOn);
 
             var model = sp.GetRequiredService<DbContextBase>().Model;

@@ -6,6 +6,7 @@ public class UserDataDto
     public string Email { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string? RoleName { get; set; }
+    public string? UserType { get; set; }
     public bool IsActive { get; set; }
     public DateTime? DeactivatedAt { get; set; }
     public List<OrganisationDto> Organisations { get; set; } = [];

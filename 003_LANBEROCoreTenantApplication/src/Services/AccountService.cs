@@ -129,6 +129,7 @@ public class AccountService : IAccountService
             Email = user.Email,
             Name = user.Name,
             RoleName = user.Role?.Name,
+            UserType = extensionData.UserType,
             IsActive = user.IsActive,
             DeactivatedAt = user.DeactivatedAt,
             Organisations = [.. organisations.Select(uo => new OrganisationDto { Id = uo.OrganisationId, Name = uo.Organisation.Name, Subdomain = uo.Organisation.Subdomain })]

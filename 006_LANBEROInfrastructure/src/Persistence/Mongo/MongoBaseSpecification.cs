@@ -35,11 +35,14 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
         public PipelineDefinition<T, T> GetPipeline()
         {
             // This reassigns Default, so a second call appends the match, skip and limit stages
-            // again onto the pipeline already built.
-            Default = Default
-                .AppendStage(MatchStage)
-                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage))
-                .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage));
+            // again onto the pipeline already built. Skip and limit are only added with paging on.
+            Default = Default.AppendStage(MatchStage);
+            if (IsPagingEnabled)
+            {
+                Default = Default
+                    .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage))
+                    .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage));
+            }
 
             foreach (var stage in _stages)
             {

@@ -26,15 +26,17 @@ namespace LANBERO.Infrastructure.Persistence.SQL
             // Every scope gets this one DbConfig instance, built once at registration.
             services.AddScoped(x => dbConfig);
             // Save-change interceptors are read from the container only when the options are
-            // resolved, so interceptors registered later are still picked up.
+            // resolved, so interceptors registered later are still picked up. Each scope adds them
+            // to its own copy of the registered options.
             services.AddScoped(sp =>
             {
+                var scopeOptionsBuilder = new DbContextOptionsBuilder<DbContextBase>(optionsBuilder.Options);
                 var interceptors = sp.GetServices<ISaveChangesInterceptor>();
                 if (interceptors != null || interceptors!.Any())
                 {
-                    optionsBuilder.AddInterceptors(interceptors);
+                    scopeOptionsBuilder.AddInterceptors(interceptors);
                 }
-                return optionsBuilder.Options;
+                return scopeOptionsBuilder.Options;
             });
 
             services.AddDbContext<DbContextBase>();

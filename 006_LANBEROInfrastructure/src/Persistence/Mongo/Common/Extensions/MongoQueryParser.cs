@@ -161,7 +161,8 @@ public static class MongoQueryParser
 
                 var propType = propInfo?.PropertyType;
 
-                var (fieldPath, value) = propInfo.GetBsonNameAndValue(rawValue);
+                var (bsonName, value) = propInfo.GetBsonNameAndValue(rawValue);
+                var fieldPath = string.Join('.', field.Split('.')[..^1].Append(bsonName));
 
                 if (propType == typeof(DateTimeOffset) || propType == typeof(DateTimeOffset?))
                 {

@@ -100,6 +100,8 @@ public class AccountTests
         await Refused("User account needs to be unlocked. Please check your email for the activation link", "new@example.com");
         await Refused("User account needs password to be reset. Please check your email for the reset link", "locked@example.com");
         await Refused("Invalid credentials", "ready@example.com", "wrong");
+        await Refused("Invalid credentials", "new@example.com", "wrong");
+        await Refused("Invalid credentials", "locked@example.com", "wrong");
         await Refused("User is not associated with any organisations", "alone@example.com");
         await Refused("User is not associated with the specified organisation", "ready@example.com", Password, alone.OrganisationIds[0]);
     }
@@ -143,6 +145,27 @@ public class AccountTests
 
         var profile = await Account(host, a => a.GetProfileAsync(tenant.Id));
         Assert.Equal(("new@example.com", "New"), (profile.Email, profile.Name));
+    }
+
+    [Fact]
+    public async Task A_failed_save_throws_and_changes_nothing()
+    {
+        using var host = new TestHost();
+        var tenant = await host.ReadyAsync("a@example.com", "a");
+        await host.RegisterAsync("b@example.com", "b");
+
+        await host.In(async sp =>
+        {
+            var account = sp.GetRequiredService<IAccountService>();
+            await Assert.ThrowsAsync<Exception>(() => account.UpdateProfileAsync(tenant.Id, "b@example.com", "B"));
+            // The duplicate email stays pending in this scope, so the next saves fail too.
+            await Assert.ThrowsAsync<Exception>(() => account.ChangePasswordAsync(tenant.Id, Password, "New#2"));
+            await Assert.ThrowsAsync<Exception>(() => account.DeactivateAccountAsync(tenant.Id, "user"));
+        });
+
+        await Login(host, "a@example.com", Password);
+        var data = await Account(host, a => a.GetUserDataAsync(tenant.Id, "user"));
+        Assert.Equal(("a@example.com", true), (data.Email, data.IsActive));
     }
 
     [Fact]

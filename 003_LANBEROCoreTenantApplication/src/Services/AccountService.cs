@@ -84,7 +84,9 @@ public class AccountService : IAccountService
         var user = await _userRepository.GetByIdAsync(userId) ?? throw new Exception("User not found");
 
         user.UpdateProfile(email, name);
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new Exception(saveResult.ErrorMessage);
     }
 
     public async Task ChangePasswordAsync(Guid userId, string currentPassword, string newPassword)
@@ -98,11 +100,13 @@ public class AccountService : IAccountService
         var newPasswordHash = _passwordHasher.HashPassword(newPassword);
 
         user.ChangePassword(newPasswordHash);
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new Exception(saveResult.ErrorMessage);
 
         #region Publish Notification
         // Publishing follows the save, so the event goes out only once SaveChangesAsync has
-        // returned.
+        // succeeded; a failed save throws with its message.
         await notificationPublisher.PublishAsync(new()
         {
             Exchange = "identity",
@@ -205,6 +209,8 @@ public class AccountService : IAccountService
 
         // Only the deactivation state changes; the record is kept.
         user.Deactivate();
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new Exception(saveResult.ErrorMessage);
     }
 }

@@ -30,13 +30,16 @@ public class AuthService : IAuthService
     }
 
     /// <summary>
-    /// Checks run in order: account activated, password not locked, then password verification.
-    /// Because of the `!= true` and `!= false` comparisons, a null UserAccount fails both status
+    /// Checks run in order: password verification, account activated, then password not locked, so
+    /// only a caller with the right password learns the account's status. Because of the `!= true` and `!= false` comparisons, a null UserAccount fails both status
     /// checks.
     /// </summary>
     public async Task<LoginResponseDto> LoginAsync(string email, string password, Guid? organisationId)
     {
         var user = await _userRepository.GetByEmailAsync(email) ?? throw new UnauthorizedAccessException("Invalid credentials");
+
+        if (user == null || !_passwordHasher.VerifyPassword(password, user.GetPasswordHash))
+            throw new UnauthorizedAccessException("Invalid credentials");
 
         // account activated ...
         if (user.UserAccount?.AccountActivated != true)
@@ -45,9 +48,6 @@ public class AuthService : IAuthService
         // password locked ...
         if (user.UserAccount?.PasswordLocked != false)
             throw new UnauthorizedAccessException("User account needs password to be reset. Please check your email for the reset link");
-
-        if (user == null || !_passwordHasher.VerifyPassword(password, user.GetPasswordHash))
-            throw new UnauthorizedAccessException("Invalid credentials");
 
         // A user with no organisation memberships cannot log in even with valid credentials.
         var userOrganisations = await _userRepository.GetUserOrganisationsAsync(user.Id);

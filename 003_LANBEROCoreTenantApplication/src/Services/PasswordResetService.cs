@@ -49,7 +49,9 @@ public class PasswordResetService : IPasswordResetService
         var resetToken = new PasswordResetToken(user.Id, token, DateTime.UtcNow.AddHours(1));
 
         await _tokenRepository.AddAsync(resetToken);
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new System.Exception(saveResult.ErrorMessage);
 
         #region Publish Notification
         // The reset code travels in the event, so whatever consumes it can deliver the code to the
@@ -83,7 +85,9 @@ public class PasswordResetService : IPasswordResetService
         // together.
         resetToken.MarkAsUsed();
 
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new System.Exception(saveResult.ErrorMessage);
 
         #region Publish Notification
         await notificationPublisher.PublishAsync(new()

@@ -102,7 +102,9 @@ public class TenantService : ITenantService
         var tenant = await _tenantRepository.GetByIdAsync(id) ?? throw new Exception("Tenant not found");
 
         tenant.Deactivate();
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new Exception(saveResult.ErrorMessage);
     }
 
     public async Task AddUserToOrganisationAsync(Guid userId, Guid organisationId)
@@ -111,7 +113,9 @@ public class TenantService : ITenantService
         var organisation = await _tenantRepository.GetOrganisationAsync(organisationId) ?? throw new Exception("Organisation not found");
 
         await _userRepository.AddUserOrganisationAsync(new UserOrganisation(user.Id, organisation.Id));
-        await _unitOfWork.SaveChangesAsync(default);
+        var saveResult = await _unitOfWork.SaveChangesAsync(default);
+        if (!saveResult.IsSuccess)
+            throw new Exception(saveResult.ErrorMessage);
     }
 
     private async Task<TenantDto> ToDtoAsync(Tenant tenant) =>

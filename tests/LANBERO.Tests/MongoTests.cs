@@ -140,13 +140,14 @@ public class MongoTests
 
         async Task<List<string>> Run(PipelineDefinition<Item, Item> pipeline) => NamesOf(await items.Find(pipeline));
         Assert.Equal(["apple", "Banana", "date"], await Run(MongoQueryParser.BuildPipeline<Item>("2|name|EQ|APPLE|name|CNT|an|Name|EQ|date", "")));
+        Assert.Empty(await Run(MongoQueryParser.BuildPipeline<Item>("name|CNT|a.", "")));
         Assert.Equal(["Banana"], await Run(MongoQueryParser.BuildPipeline<Item>("1|name|CNT|a|Added|GTE|2024-01-02|Added|LT|2024-01-04+2|name|CNT|n|name|EQ|x", "")));
         Assert.Equal(["grape"], await Run(MongoQueryParser.BuildPipeline<Item>($"CategoryId|EQ|{category}", "")));
         Assert.Equal(["cherry", "date"], await Run(MongoQueryParser.BuildPipeline<Item>("unknown|EQ|x", "name|Stock|missing").SetPaging(2, 2)));
         Assert.Equal(["grape", "kiwi"], await Run(new MongoGenericSpecification<Item>("Customer.City|EQ|lima").GetPipeline()));
 
-        var projected = await items.Find(MongoQueryParser.BuildPipeline<Item>("name|EQ|apple", "name").As<Item, Item, BsonDocument>());
-        Assert.Equal(["_id", "name"], Assert.Single(projected).Names);
+        var projected = await items.Find(MongoQueryParser.BuildPipeline<Item>("name|EQ|apple", "Name|stock").As<Item, Item, BsonDocument>());
+        Assert.Equal(["_id", "name", "Stock"], Assert.Single(projected).Names);
 
         var nested = MongoQueryParser.BuildPipeline<Item>("name|EQ|apple", "").AddNestedProjection<Item, Item>("Category", c => new { c.Name, c.Stock });
         var stages = nested.Render(new RenderArgs<Item>(BsonSerializer.SerializerRegistry.GetSerializer<Item>(), BsonSerializer.SerializerRegistry)).Documents;
@@ -172,6 +173,7 @@ public class MongoTests
         Assert.Equal(["Banana", "cherry"], await Run("Stock|GTE|2[GRP]1|Stock|LTE|3"));
         Assert.Equal(["Banana", "cherry", "elderberry"], await Run("Stock|LT|3[GRP]2|name|CNT|err[GRP]1|Stock|GT|1"));
         Assert.Equal(["date"], await Run("Stock|EQ|4"));
+        Assert.Empty(await Run("name|CNT|a."));
         Assert.Equal(5, (await Run(" ")).Count);
     }
 
@@ -187,7 +189,7 @@ public class MongoTests
         await items.Update(Builders<Item>.Filter.Eq(i => i.Id, apple.Id), MongoUpdateHelper.BuildUpdateDefinition(changed, "stock"));
 
         var stored = await items.GetCollection().Find(Builders<Item>.Filter.Eq(i => i.Id, apple.Id)).As<BsonDocument>().SingleAsync();
-        Assert.Equal(("APPLE", 1, BsonNull.Value), (stored["name"].AsString, stored["Stock"].AsInt32, stored["Shelf"]));
+        Assert.Equal(("APPLE", 1, 3), (stored["name"].AsString, stored["Stock"].AsInt32, stored["Shelf"].AsInt32));
         Assert.Equal(ObjectId.Parse(category), stored["CategoryId"].AsObjectId);
         Assert.Equal(DateTime.MinValue, stored["Added"].ToUniversalTime());
         Assert.Equal(("name", "x"), BsonHelper.GetBsonNameAndValue(typeof(Item).GetProperty(nameof(Item.Name))!, "x"));

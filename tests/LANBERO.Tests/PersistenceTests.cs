@@ -119,7 +119,11 @@ public class PersistenceTests
             Assert.Equal(1L, await command.ExecuteScalarAsync());
             await using var transaction = await uow.GetDbTransaction;
             Assert.Same(command.Connection, transaction.Connection);
+            await uow.GetRepository<Role>().AddRange([Role.Create("in"), Role.Create("transaction")]);
+            Assert.True((await uow.SaveChangesAsync()).IsSuccess);
+            await transaction.RollbackAsync();
         });
+        Assert.Equal(1, await host.In(sp => sp.GetRequiredService<ISqlUnitOfWork>().GetRepository<Role>().Count()));
     }
 
     [Fact]

@@ -34,22 +34,22 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
 
         public PipelineDefinition<T, T> GetPipeline()
         {
-            // This reassigns Default, so a second call appends the match, skip and limit stages
-            // again onto the pipeline already built. Skip and limit are only added with paging on.
-            Default = Default.AppendStage(MatchStage);
+            // Default itself is left as it is, so each call returns the same stages. Skip and limit
+            // are only added with paging on.
+            var pipeline = Default.AppendStage(MatchStage);
             if (IsPagingEnabled)
             {
-                Default = Default
+                pipeline = pipeline
                     .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(SkipStage))
                     .AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(LimitStage));
             }
 
             foreach (var stage in _stages)
             {
-                Default = Default.AppendStage(stage);
+                pipeline = pipeline.AppendStage(stage);
             }
 
-            return Default;
+            return pipeline;
         }
 
 
@@ -72,14 +72,15 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             {
                 throw new Exception("Limit and Skip stages are required for pagination");
             }
+            var pipeline = Default;
             foreach (var stage in _preMatchStages)
             {
-                Default = Default.AppendStage(stage);
+                pipeline = pipeline.AppendStage(stage);
             }
 
             // The match also runs inside each facet branch. Stages appended before the facet
             // therefore only narrow its input.
-            Default = Default.AppendStage(MatchStage);
+            pipeline = pipeline.AppendStage(MatchStage);
             var dataStages = new List<BsonDocument>
             {
                 new("$match", RenderFilterDefinition(FilterDefinition)),
@@ -95,7 +96,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
                 dataStages.Add(ProjectStage);
             }
 
-            Default = Default.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
+            pipeline = pipeline.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
             {
                 {"data", new BsonArray(dataStages) },
                 {"totalCount",new BsonArray{
@@ -109,11 +110,11 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             // These stages run on the single facet output document, not on the individual matches.
             foreach (var stage in _stages)
             {
-                Default = Default.AppendStage(stage);
+                pipeline = pipeline.AppendStage(stage);
             }
             // The result documents are read as FacetResult<T>. The data elements are only T-shaped
             // if no projection or lookup changes them.
-            return Default.As<T, T, FacetResult<T>>();
+            return pipeline.As<T, T, FacetResult<T>>();
         }
 
 
@@ -132,12 +133,13 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             {
                 throw new Exception("Limit and Skip stages are required for pagination");
             }
+            var pipeline = Default;
             foreach (var stage in _preMatchStages)
             {
-                Default = Default.AppendStage(stage);
+                pipeline = pipeline.AppendStage(stage);
             }
 
-            Default = Default.AppendStage(MatchStage);
+            pipeline = pipeline.AppendStage(MatchStage);
             var dataStages = new List<BsonDocument>
             {
                 new("$match", RenderFilterDefinition(FilterDefinition)),
@@ -151,7 +153,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
                 dataStages.Add(ProjectStage);
             }
 
-            Default = Default.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
+            pipeline = pipeline.AppendStage(new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$facet", new BsonDocument
             {
                 {"data", new BsonArray(dataStages) },
                 {"totalCount",new BsonArray{
@@ -164,9 +166,9 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             })));
             foreach (var stage in _stages)
             {
-                Default = Default.AppendStage(stage);
+                pipeline = pipeline.AppendStage(stage);
             }
-            return Default.As<T, T, FacetResult<K>>();
+            return pipeline.As<T, T, FacetResult<K>>();
         }
 
         /// <summary>

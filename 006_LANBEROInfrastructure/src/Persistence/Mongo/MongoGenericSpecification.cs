@@ -52,8 +52,8 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             LimitStage = new BsonDocument("$limit", take);
         }
         /// <summary>
-        /// Builds only the match stage. Paging stays off, and the skip and limit stages,
-        /// FilterDefinition and the base Default pipeline are left unset.
+        /// Builds only the match stage. Paging stays off, and the skip and limit stages and
+        /// FilterDefinition are left unset.
         /// </summary>
         public MongoGenericSpecification(string filter)
         {

@@ -6,12 +6,12 @@ using LANBERO.Application.Interfaces.Mongo;
 namespace LANBERO.Infrastructure.Persistence.Mongo;
 
 /// <summary>
-/// Keeps one repository per collection name for the lifetime of this instance.
+/// Keeps one repository per collection name and type for the lifetime of this instance.
 /// </summary>
 public class MongoUnitOfWork : IMongoUnitOfWork, IDisposable
 {
     private readonly IMongoDatabase _database;
-    private readonly Dictionary<string, object> _repositories;
+    private readonly Dictionary<(string, Type), object> _repositories;
 
     private readonly IMongoClient mongoClient;
 
@@ -41,12 +41,12 @@ public class MongoUnitOfWork : IMongoUnitOfWork, IDisposable
         // Matches the repository's own default of naming the collection after T.
         collectionName ??= typeof(T).Name; // Default to type name if not provided
 
-        // The cache key ignores T, so asking for a cached name with a different T fails the cast
-        // below.
-        if (!_repositories.TryGetValue(collectionName, out var repositoryInstance))
+        // The cache key holds T too, so the same name asked for with another T gets its own
+        // repository.
+        if (!_repositories.TryGetValue((collectionName, typeof(T)), out var repositoryInstance))
         {
             repositoryInstance = new MongoRepository<T>(_database.GetCollection<T>(collectionName));
-            _repositories.Add(collectionName, repositoryInstance);
+            _repositories.Add((collectionName, typeof(T)), repositoryInstance);
         }
 
         return (IMongoRepository<T>)repositoryInstance;

@@ -78,8 +78,9 @@ public class SqlUnitOfWork : ISqlUnitOfWork
     {
         get
         {
-            // Each read of this property starts a new transaction on the raw connection.
-            return _context.Database.GetDbConnection().BeginTransactionAsync();
+            // Each read of this property starts a new transaction through the context, which opens
+            // the connection and runs the context's later commands in it.
+            return ValueTask.FromResult(_context.Database.BeginTransaction().GetDbTransaction());
         }
     }
 

@@ -44,8 +44,8 @@ namespace LANBERO.Infrastructure.Persistence.Mongo.Helpers
 
         private static bool IsSimpleType(Type type)
         {
-            // Nullable types such as int? fail every check here, so nullable properties are never
-            // included in the update.
+            // Nullable types such as int? are checked by their underlying type.
+            type = Nullable.GetUnderlyingType(type) ?? type;
             return type.IsPrimitive
                    || type.IsEnum
                    || type == typeof(string)

@@ -52,7 +52,7 @@ public static class MongoQueryExpressionsProvider
         {
             RelationalOperator.EQ when value.IsString => new BsonRegularExpression($"^{Regex.Escape(value.AsString)}$", "i"),
             RelationalOperator.EQ => value,
-            RelationalOperator.CNT => new BsonRegularExpression(value.ToString()!, "i"),
+            RelationalOperator.CNT => new BsonRegularExpression(Regex.Escape(value.ToString()!), "i"),
             var op => new BsonDocument($"${op.ToString().ToLowerInvariant()}", value)
         };
 

@@ -188,7 +188,7 @@ public static class MongoQueryParser
                     BsonDocument condition = conditionOp switch
                     {
                         "EQ" => new BsonDocument(fieldPath, new BsonRegularExpression($"^{Regex.Escape(rawValue)}$", "i")),
-                        "CNT" => new BsonDocument(fieldPath, new BsonRegularExpression(rawValue, "i")),
+                        "CNT" => new BsonDocument(fieldPath, new BsonRegularExpression(Regex.Escape(rawValue), "i")),
                         _ => null
                     };
 
@@ -202,7 +202,7 @@ public static class MongoQueryParser
                         "EQ" when value is ObjectId objectId => new BsonDocument(fieldPath, objectId),
                         "EQ" => new BsonDocument(fieldPath, new BsonRegularExpression($"^{Regex.Escape(rawValue)}$", "i")),
 
-                        "CNT" => new BsonDocument(fieldPath, new BsonRegularExpression(rawValue, "i")),
+                        "CNT" => new BsonDocument(fieldPath, new BsonRegularExpression(Regex.Escape(rawValue), "i")),
                         _ => null
                     };
 
@@ -236,7 +236,8 @@ public static class MongoQueryParser
 
             if (propType != null)
             {
-                projectionDocument[field] = 1;
+                // The stored element name, as the match stage uses it.
+                projectionDocument[string.Join('.', field.Split('.')[..^1].Append(BsonHelper.GetBsonElementName(GetProperty<T>(field))))] = 1;
             }
         }
 

@@ -35,5 +35,6 @@ public class DomainTests
         var blank = EmailAddress.Create("  ");
         Assert.False(blank.IsSuccess);
         Assert.Equal("address cannot be null or whitespace.", blank.ErrorMessage);
+        Assert.False(EmailAddress.Create("not an email").IsSuccess);
     }
 }

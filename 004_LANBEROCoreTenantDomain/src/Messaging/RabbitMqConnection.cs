@@ -114,11 +114,20 @@ public class RabbitMqConnection : IDisposable
         if (!IsConnected)
             await TryConnectAsync();
 
-        if (_channel is not null && _channel.IsOpen) return this._channel;
+        // Under the connection lock, so callers at the same time share one channel.
+        await _connectionLock.WaitAsync();
+        try
+        {
+            if (_channel is not null && _channel.IsOpen) return this._channel;
 
-        _channel = await _connection.CreateChannelAsync();
+            _channel = await _connection.CreateChannelAsync();
 
-        return _channel;
+            return _channel;
+        }
+        finally
+        {
+            _connectionLock.Release();
+        }
     }
 
     private Task OnConnectionBlockedAsync(object sender, ConnectionBlockedEventArgs e)

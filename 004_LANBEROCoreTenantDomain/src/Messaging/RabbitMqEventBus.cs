@@ -62,7 +62,8 @@ public class RabbitMqEventBus: IRabbitMqNotificationPublisher
 
     public async Task PublishAsync(MessagingContext @event, CancellationToken ct = default)
     {
-        await _retryPolicy.ExecuteAsync(async () =>
+        // The token stops the waits and any retry once the caller cancels.
+        await _retryPolicy.ExecuteAsync(async _ =>
         {
             try
             {
@@ -113,6 +114,6 @@ public class RabbitMqEventBus: IRabbitMqNotificationPublisher
                 // reaches the caller.
                 throw;
             }
-        });
+        }, ct);
     }
 }

@@ -23,8 +23,8 @@ namespace LANBERO.CoreTenant.Domain.ValueObjects
         public string Address { get; init; }
 
         /// <summary>
-        /// Rejects null, empty and whitespace-only input; any other string succeeds unchanged,
-        /// without trimming.
+        /// Rejects null, empty and whitespace-only input and text that is not an email address; a
+        /// valid address is kept unchanged.
         /// </summary>
         public static Result<EmailAddress> Create(string address)
         {
@@ -33,6 +33,10 @@ namespace LANBERO.CoreTenant.Domain.ValueObjects
                 return Result<EmailAddress>.Failure("address cannot be null or whitespace.");
             }
 
+            else if (!IsValidEmail(address))
+            {
+                return Result<EmailAddress>.Failure("address is not a valid email address.");
+            }
             else
             {
                 return Result<EmailAddress>.Success(new EmailAddress(address));

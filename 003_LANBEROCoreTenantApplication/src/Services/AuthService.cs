@@ -31,8 +31,8 @@ public class AuthService : IAuthService
 
     /// <summary>
     /// Checks run in order: password verification, account activated, then password not locked, so
-    /// only a caller with the right password learns the account's status. Because of the `!= true` and `!= false` comparisons, a null UserAccount fails both status
-    /// checks.
+    /// only a caller with the right password learns the account's status. Because of the `!= true`
+    /// and `!= false` comparisons, a null UserAccount fails both status checks.
     /// </summary>
     public async Task<LoginResponseDto> LoginAsync(string email, string password, Guid? organisationId)
     {

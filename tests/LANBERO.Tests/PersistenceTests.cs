@@ -63,7 +63,7 @@ public class PersistenceTests
             Assert.Equal(2, await roles.Count(r => r.Name != "A"));
             Assert.Equal(2, (await roles.Find(r => r.Name != "A")).Count());
             Assert.Equal(1, await roles.GetQuery(r => r.Name == "C").CountAsync());
-            Assert.Equal(3, await roles.GetBbSet().CountAsync());
+            Assert.Equal(3, await roles.GetDbSet().CountAsync());
             roles.Remove(a);
             roles.RemoveRange(await roles.Find(r => r.Name == "B"));
             Assert.Equal(2, (await uow.SaveChangesAsync()).Value);

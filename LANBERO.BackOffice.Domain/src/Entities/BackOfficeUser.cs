@@ -38,13 +38,13 @@ namespace LANBERO.BackOffice.Domain.Entities
         {
             // TenantId has a private setter, so it must be set here, inside the class. No other
             // shown member changes it after this.
-            var customer = new BackOfficeUser { TenantId = tenantId };
+            var backOfficeUser = new BackOfficeUser { TenantId = tenantId };
             
             // Initialize comes from User, so the base fields are filled only after TenantId is
             // set.
-            customer.Initialize(email, name, passwordHash, roleId, organisationId);
+            backOfficeUser.Initialize(email, name, passwordHash, roleId, organisationId);
 
-            return customer;
+            return backOfficeUser;
         }
     }
 }

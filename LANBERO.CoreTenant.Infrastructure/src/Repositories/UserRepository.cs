@@ -47,10 +47,10 @@ namespace LANBERO.CoreTenant.Infrastructure.Repositories
         {
             // Filters links by user id and loads each linked organisation, so callers can read
             // organisation details without a second query.
-            var specifcation = new GenericSpecification<UserOrganisation>(uo => uo.UserId == userId);
-            specifcation.AddIncludes(new[] { "Organisation" });
+            var specification = new GenericSpecification<UserOrganisation>(uo => uo.UserId == userId);
+            specification.AddIncludes(new[] { "Organisation" });
 
-            var organisations = await _userOrganisationRepository.Find(specifcation);
+            var organisations = await _userOrganisationRepository.Find(specification);
             return organisations.ToList();
         }
 

@@ -191,11 +191,11 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
         protected BsonDocument RenderFilterDefinition(FilterDefinition<T> filterDefinition)
         {
 
-            var buildingparams = BsonSerializer.SerializerRegistry;
-            var serializerReg = buildingparams.GetSerializer<T>();
+            var serializerRegistry = BsonSerializer.SerializerRegistry;
+            var serializer = serializerRegistry.GetSerializer<T>();
             var renderParams = new RenderArgs<T>(
-                 serializerReg,
-                 buildingparams,
+                 serializer,
+                 serializerRegistry,
                  new PathRenderArgs(),
                  false,
                  false,

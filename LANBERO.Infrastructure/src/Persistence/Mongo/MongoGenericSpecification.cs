@@ -20,11 +20,11 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             Skip = take * (page - 1);
             IsPagingEnabled = true;
 
-            var buildingparams = BsonSerializer.SerializerRegistry;
-            var serializerReg = buildingparams.GetSerializer<T>();
+            var serializerRegistry = BsonSerializer.SerializerRegistry;
+            var serializer = serializerRegistry.GetSerializer<T>();
             var renderParams = new RenderArgs<T>(
-                 serializerReg,
-                 buildingparams,
+                 serializer,
+                 serializerRegistry,
                  new PathRenderArgs(),
                  false,
                  false,
@@ -43,11 +43,11 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             Take = take;
             Skip = take * (page - 1);
             IsPagingEnabled = true;
-            var filterReturned = MongoQueryParser.BuildMatchStage<T>(filter);
+            var matchStage = MongoQueryParser.BuildMatchStage<T>(filter);
             // The parser must return a document with a "$match" key. Otherwise this indexer
             // throws.
-            FilterDefinition = filterReturned["$match"].AsBsonDocument;
-            MatchStage = new BsonDocumentPipelineStageDefinition<T, T>(filterReturned);
+            FilterDefinition = matchStage["$match"].AsBsonDocument;
+            MatchStage = new BsonDocumentPipelineStageDefinition<T, T>(matchStage);
             SkipStage = new BsonDocument("$skip", Skip);
             LimitStage = new BsonDocument("$limit", take);
         }

@@ -11,7 +11,7 @@ public class Repository<T>(DbContextBase context) : IRepository<T> where T : cla
 {
     private readonly DbSet<T> _dbSet = context.Set<T>();
 
-    public DbSet<T> GetBbSet() => _dbSet;
+    public DbSet<T> GetDbSet() => _dbSet;
 
     public async Task<T?> FindById<K>(K id) => await _dbSet.FindAsync(id);
 

@@ -8,7 +8,7 @@ public interface IRepository<T> : IDisposable where T : class
     /// <summary>
     /// Exposes the underlying DbSet for queries the methods below cannot express.
     /// </summary>
-    DbSet<T> GetBbSet();
+    DbSet<T> GetDbSet();
     #region Async   
     /// <summary>
     /// Returns null when no row has the key.

@@ -96,7 +96,7 @@ public static class MongoQueryParser
 
     private static List<string> ExtractPropertyNames<T>(Expression<Func<T, object>> expression)
     {
-        var doc = new List<string>();
+        var names = new List<string>();
 
         switch (expression.Body)
         {
@@ -106,12 +106,12 @@ public static class MongoQueryParser
                 {
                     if (arg is MemberExpression member)
                     {
-                        doc.Add(member.Member.Name);
+                        names.Add(member.Member.Name);
 
                     }
                     else if (arg is UnaryExpression { Operand: MemberExpression convertedMember })
                     {
-                        doc.Add(convertedMember.Member.Name);
+                        names.Add(convertedMember.Member.Name);
 
                     }
                 }
@@ -120,18 +120,18 @@ public static class MongoQueryParser
 
             case MemberExpression singleMember:
 
-                doc.Add(singleMember.Member.Name);
+                names.Add(singleMember.Member.Name);
 
                 break;
 
             case UnaryExpression { Operand: MemberExpression unaryMember }:
 
-                doc.Add(unaryMember.Member.Name);
+                names.Add(unaryMember.Member.Name);
 
                 break;
         }
 
-        return doc;
+        return names;
     }
 
     internal static BsonDocument BuildMatchStage<T>(string filterPart)
@@ -147,7 +147,7 @@ public static class MongoQueryParser
             var groupOperator = hasOperator ? parts[0] : "1";
             var startIndex = hasOperator ? 1 : 0;
 
-            var distinctConditions = new List<BsonDocument>();
+            var groupConditions = new List<BsonDocument>();
 
             for (int i = startIndex; i + 2 < parts.Length; i += 3)
             {
@@ -180,7 +180,7 @@ public static class MongoQueryParser
                         };
 
                         if (dateCondition != null)
-                            distinctConditions.Add(dateCondition);
+                            groupConditions.Add(dateCondition);
                     }
                 }
                 else if (propType == typeof(BsonDocument))
@@ -193,7 +193,7 @@ public static class MongoQueryParser
                     };
 
                     if (condition != null)
-                        distinctConditions.Add(condition);
+                        groupConditions.Add(condition);
                 }
                 else
                 {
@@ -207,15 +207,15 @@ public static class MongoQueryParser
                     };
 
                     if (condition != null)
-                        distinctConditions.Add(condition);
+                        groupConditions.Add(condition);
                 }
             }
 
-            if (distinctConditions.Count > 0)
+            if (groupConditions.Count > 0)
             {
                 var logicalOp = groupOperator == "1" ? "$and" : "$or";
 
-                topLevelConditions.Add(new BsonDocument(logicalOp, new BsonArray(distinctConditions)));
+                topLevelConditions.Add(new BsonDocument(logicalOp, new BsonArray(groupConditions)));
             }
         }
 

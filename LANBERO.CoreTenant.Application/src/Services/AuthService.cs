@@ -53,7 +53,7 @@ public class AuthService : IAuthService
         var userOrganisations = await _userRepository.GetUserOrganisationsAsync(user.Id);
         // user is not associated with any organisations
         if (!userOrganisations.Any())
-            throw new UnauthorizedAccessException("User is not associated with any organisations"); ;
+            throw new UnauthorizedAccessException("User is not associated with any organisations");
 
         // Get extension data from handlers
         var extensionData = await GetAuthExtensionDataAsync(user);

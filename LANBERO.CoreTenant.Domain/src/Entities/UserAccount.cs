@@ -38,11 +38,11 @@ public class UserAccount : LANBERO.Domain.Entities.DomainEntity
 
     internal void LockPassword()
     {
-        this.PasswordLocked = true; ;
+        this.PasswordLocked = true;
     }
     public void UnLockPassword()
     {
-        this.PasswordLocked = false; ;
+        this.PasswordLocked = false;
     }
     /// <summary>
     /// Activation also clears any account lock and its timestamp.

@@ -29,8 +29,7 @@ namespace LANBERO.CoreTenant.Infrastructure.Repositories
             // Loads the linked user and its account so the caller can reset that user's password
             // without another query.
             specification.AddIncludes(nameof(User), $"{nameof(User)}.{nameof(User.UserAccount)}");
-            var record = await _repository.FirstAsync(specification);
-            return record;
+            return await _repository.FirstAsync(specification);
         }
 
         public async Task AddAsync(PasswordResetToken token)

@@ -107,9 +107,7 @@ namespace LANBERO.CoreTenant.Infrastructure.Services
 
             // The revocation check runs only after the signature and lifetime checks succeed, so
             // forged tokens never reach this lookup.
-            var jwt = (JwtSecurityToken)validatedToken;
-            var jti = jwt.Id;
-            if (_revokedTokens.ContainsKey(jti))
+            if (_revokedTokens.ContainsKey(validatedToken.Id))
             {
                 throw new SecurityTokenException("Token has been revoked.");
             }

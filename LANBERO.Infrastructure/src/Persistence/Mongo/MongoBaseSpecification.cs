@@ -202,8 +202,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
                  false
              );
              
-             var filterReturned = filterDefinition.Render(renderParams);
-            return filterReturned;
+            return filterDefinition.Render(renderParams);
         }
 
     }

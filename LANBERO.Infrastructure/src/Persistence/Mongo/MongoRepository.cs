@@ -100,20 +100,17 @@ public class MongoRepository<T> : IMongoRepository<T>, IDisposable
     //Pipeline
     public async Task<List<BsonDocument>> Find(PipelineDefinition<T, BsonDocument> pipelineDefinition)
     {
-        var results = await _collection.Aggregate(pipelineDefinition).ToListAsync();
-        return results;
+        return await _collection.Aggregate(pipelineDefinition).ToListAsync();
     }
 
     public async Task<List<T>> Find(PipelineDefinition<T, T> pipelineDefinition)
     {
-        var results = await _collection.Aggregate(pipelineDefinition).ToListAsync();
-        return results;
+        return await _collection.Aggregate(pipelineDefinition).ToListAsync();
     }
 
     public async Task<List<K>> Find<K>(PipelineDefinition<T, K> pipelineDefinition)
     {
-        var results = await _collection.Aggregate(pipelineDefinition).ToListAsync();
-        return results;
+        return await _collection.Aggregate(pipelineDefinition).ToListAsync();
     }
 
     // Thực thi pipeline và phân trang kết quả
@@ -134,8 +131,7 @@ public class MongoRepository<T> : IMongoRepository<T>, IDisposable
         var totalItems = facetResult?.TotalCount.FirstOrDefault()?.Count ?? 0;
 
         // Trả về PaginatedList<T>
-        var response = PaginatedList<T>.CreateAsync(items.AsReadOnly(), (int)totalItems, page, pageSize);
-        return response;
+        return PaginatedList<T>.CreateAsync(items.AsReadOnly(), (int)totalItems, page, pageSize);
     }
 
     // Thực thi pipeline và phân trang kết quả
@@ -155,8 +151,7 @@ public class MongoRepository<T> : IMongoRepository<T>, IDisposable
         var totalItems = facetResult?.TotalCount.FirstOrDefault()?.Count ?? 0;
 
         // Trả về PaginatedList<K>
-        var response = PaginatedList<K>.CreateAsync(items.AsReadOnly(), (int)totalItems, page, pageSize);
-        return response;
+        return PaginatedList<K>.CreateAsync(items.AsReadOnly(), (int)totalItems, page, pageSize);
     }
 
     //Transaction

@@ -32,8 +32,7 @@ public class MongoUnitOfWork : IMongoUnitOfWork, IDisposable
     {
         // This only opens a session. The caller must start the transaction on it and dispose the
         // handle.
-        var session = await mongoClient.StartSessionAsync();
-        return session;
+        return await mongoClient.StartSessionAsync();
     }
 
     public IMongoRepository<T> GetRepository<T>(string collectionName = null)

@@ -71,8 +71,7 @@ public class DbContextBase : DbContext
                 entity.Entity.ClearDomainEvents();
         }
 
-        var result = await base.SaveChangesAsync(cancellationToken);
-        return result;
+        return await base.SaveChangesAsync(cancellationToken);
     }
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {

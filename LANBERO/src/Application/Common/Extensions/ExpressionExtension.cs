@@ -12,8 +12,7 @@ public static class ExpressionExtension
     {
 
         var invokedExpression = Expression.Invoke(rightSide, leftSide.Parameters.Cast<Expression>());
-        Expression<Func<T, bool>> result = Expression.Lambda<Func<T, bool>>(Expression.AndAlso(leftSide.Body, invokedExpression), leftSide.Parameters);
-        return result;
+        return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(leftSide.Body, invokedExpression), leftSide.Parameters);
     }
     /// <summary>
     /// Same as Merge but joins the two predicates with OR.
@@ -21,7 +20,6 @@ public static class ExpressionExtension
     public static Expression<Func<T, bool>> MergeOr<T>(this Expression<Func<T, bool>> leftSide, Expression<Func<T, bool>> rightSide)
     {
         var invokedExpression = Expression.Invoke(rightSide, leftSide.Parameters.Cast<Expression>());
-        Expression<Func<T, bool>> result = Expression.Lambda<Func<T, bool>>(Expression.OrElse(leftSide.Body, invokedExpression), leftSide.Parameters);
-        return result;
+        return Expression.Lambda<Func<T, bool>>(Expression.OrElse(leftSide.Body, invokedExpression), leftSide.Parameters);
     }
 }

@@ -99,13 +99,11 @@ public static class MongoQueryExpressionsProvider
 
         if (joinCond != SearchJoinCondition.None && parent != null)
         {
-            var searchLink = new FilterLinker
+            parent.SearchLink = new FilterLinker
             {
                 JoinCondition = joinCond,
                 SearchCondition = item,
             };
-
-            parent.SearchLink = searchLink;
         }
         else if (parent == null)
         {
@@ -123,14 +121,12 @@ public static class MongoQueryExpressionsProvider
 
         var passedValue = filterItems[2];
 
-        var condition = new FilterCondition
+        return new FilterCondition
         {
             PropertyPath = passedPropertyName,
-            RelationalOperator = (RelationalOperator)Enum.Parse(typeof(RelationalOperator), passedOperation, true),
+            RelationalOperator = Enum.Parse<RelationalOperator>(passedOperation, true),
             PropertyValue = StringConverter.Default.TryConvert(passedValue)
         };
-
-        return condition;
     }
 
 }

@@ -64,7 +64,7 @@ public static class MongoQueryParser
             "$lookup", new BsonDocument
             {
                 { "from", "Category" },
-                { "localField", $"ParentId" },
+                { "localField", "ParentId" },
                 { "foreignField", "_id" },
                 { "as", nestedPropertyName }
             });
@@ -159,7 +159,7 @@ public static class MongoQueryParser
 
                 if (propInfo == null) continue;
 
-                var propType = propInfo?.PropertyType;
+                var propType = propInfo.PropertyType;
 
                 var (bsonName, value) = propInfo.GetBsonNameAndValue(rawValue);
                 var fieldPath = string.Join('.', field.Split('.')[..^1].Append(bsonName));

@@ -20,19 +20,7 @@ namespace LANBERO.Infrastructure.Persistence.Mongo
             Skip = take * (page - 1);
             IsPagingEnabled = true;
 
-            var serializerRegistry = BsonSerializer.SerializerRegistry;
-            var serializer = serializerRegistry.GetSerializer<T>();
-            var renderParams = new RenderArgs<T>(
-                 serializer,
-                 serializerRegistry,
-                 new PathRenderArgs(),
-                 false,
-                 false,
-                 false
-             );
-             
-             var filterReturned = filter.Render(renderParams);
-             MatchStage = new BsonDocumentPipelineStageDefinition<T, T>( new BsonDocument("$match", filterReturned));
+            MatchStage = new BsonDocumentPipelineStageDefinition<T, T>(new BsonDocument("$match", RenderFilterDefinition(filter)));
             SkipStage = new BsonDocument("$skip", Skip);
             // The limit comes from the take argument, which is the same value stored in Take.
             LimitStage = new BsonDocument("$limit", take);
